@@ -268,7 +268,7 @@ internal static class Program
     // ----- placeholders -----------------------------------------------------
 
     private static string Full(string root, string rel) =>
-        Path.Combine(root, rel.Replace('/', '\\'));
+        Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar));
 
     private static unsafe int CreatePlaceholder(string root, string rel, string id,
                                                 long size, double mtimeMs)
