@@ -193,6 +193,13 @@ static int set_in_sync(const char *path, int in_sync)
     return setxattr(path, "user.insync", in_sync ? "1" : "0", 1, 0);
 }
 
+/* The identity's length; a placeholder without one has length 0. */
+static uint32_t identity(const char *path, uint8_t id[MAX_IDENTITY])
+{
+    ssize_t n = getxattr(path, "user.identity", id, MAX_IDENTITY);
+    return n < 0 ? 0 : n;
+}
+
 static int is_placeholder(const char *path)
 {
     uint32_t a = attributes(path);
@@ -362,8 +369,7 @@ HRESULT CfGetPlaceholderInfo(intptr_t handle, uint32_t info_class, void *buffer,
     if (!is_placeholder(path)) return HR(ERROR_NOT_A_CLOUD_FILE);
     if (info_class != CF_PLACEHOLDER_INFO_BASIC) return HR(ERROR_INVALID_PARAMETER);
     uint8_t id[MAX_IDENTITY];
-    ssize_t n = getxattr(path, "user.identity", id, sizeof id);
-    if (n < 0) n = 0;
+    uint32_t n = identity(path, id);
     *returned = sizeof(CF_PLACEHOLDER_BASIC_INFO) + n;
     if (length < *returned) return HR(ERROR_MORE_DATA);
     struct stat st;
@@ -391,11 +397,11 @@ HRESULT CfHydratePlaceholder(intptr_t handle, int64_t offset, int64_t length, ui
 
     struct stat st;
     uint8_t id[MAX_IDENTITY];
-    ssize_t n = getxattr(path, "user.identity", id, sizeof id);
+    uint32_t n = identity(path, id);
     char *resolved = realpath(path, NULL);
     if (!resolved || stat(path, &st) != 0) { free(resolved); return HR_ERRNO(); }
     CF_CALLBACK_INFO info = { .StructSize = sizeof info, .FileId = st.st_ino, .FileSize = st.st_size,
-                              .FileIdentity = id, .FileIdentityLength = n < 0 ? 0 : n };
+                              .FileIdentity = id, .FileIdentityLength = n };
     Transfer t = { .size = st.st_size, .path = path, .state = PENDING };
     CF_CALLBACK fetch = NULL, cancel = NULL;
 
