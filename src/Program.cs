@@ -372,14 +372,16 @@ internal static class Program
                 {
                     PlaceholderIdentity(handle, out var current);
                     // The identity is replaced only when it differs, so the later fetch callback
-                    // receives the id the host now uses.
+                    // receives the id the host now uses; a failed replace is not marked in sync.
+                    hr = 0;
                     if (current != id)
-                        Native.CfUpdatePlaceholder(handle, null, idPtr,
+                        hr = Native.CfUpdatePlaceholder(handle, null, idPtr,
                             (uint)idBytes.Length, IntPtr.Zero, 0,
                             Native.CF_UPDATE_FLAG_NONE, IntPtr.Zero, IntPtr.Zero);
-                    hr = Native.CfSetInSyncState(handle,
-                        Native.CF_IN_SYNC_STATE_IN_SYNC, Native.CF_SET_IN_SYNC_FLAG_NONE,
-                        IntPtr.Zero);
+                    if (hr == 0)
+                        hr = Native.CfSetInSyncState(handle,
+                            Native.CF_IN_SYNC_STATE_IN_SYNC, Native.CF_SET_IN_SYNC_FLAG_NONE,
+                            IntPtr.Zero);
                 }
             }
             // The key is remembered only on success, so a failed file is retried on the next mark.
@@ -503,12 +505,17 @@ internal static class Program
 
     private static void OnPinMaybeChanged(string path)
     {
-        // At most one pin job runs per path; events arriving while it runs are dropped, as the job
-        // reads the attributes fresh.
-        if (!PinWork.TryAdd(path, 0)) return;
+        // At most one pin job runs per path; an event arriving while it runs flags it to run once
+        // more, as the attributes may have changed after the job read them.
+        if (PinWork.AddOrUpdate(path, 0, (_, _) => 1) != 0) return;
         Task.Run(() =>
         {
-            try { ApplyPin(path); } finally { PinWork.TryRemove(path, out _); }
+            try
+            {
+                do { PinWork[path] = 0; ApplyPin(path); }
+                while (!PinWork.TryRemove(KeyValuePair.Create(path, (byte)0)));
+            }
+            catch { PinWork.TryRemove(path, out _); throw; }
         });
     }
 
