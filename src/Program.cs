@@ -138,8 +138,7 @@ internal static class Program
             }
             case "cloudOnly":
             {
-                var root = Str(m, "root");
-                var found = CloudOnly(root);
+                var found = CloudOnly(Str(m, "root"));
                 ReplyWith(seq, true, w =>
                 {
                     w.WriteStartArray("items");
@@ -221,9 +220,8 @@ internal static class Program
 
         _fetchCallback = OnFetchData;
         _cancelCallback = OnCancelFetch;
-        int size = sizeof(Native.CF_CALLBACK_REGISTRATION);
         // Three entries: fetch, cancel, and the NONE entry that ends the table.
-        _table = Marshal.AllocHGlobal(size * 3);
+        _table = Marshal.AllocHGlobal(sizeof(Native.CF_CALLBACK_REGISTRATION) * 3);
         var t = (Native.CF_CALLBACK_REGISTRATION*)_table;
         t[0] = new() { Type = Native.CF_CALLBACK_TYPE_FETCH_DATA,
                        Callback = Marshal.GetFunctionPointerForDelegate(_fetchCallback) };
